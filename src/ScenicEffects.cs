@@ -206,7 +206,7 @@ internal static class ScenicEffects
             // Rows start at the horizon and spread out as they come closer, squared for perspective.
             for (int row = 0; row < 12; row++)
             {
-                double d = Wrap(row / 12.0 + T * speed / depth / 12, 1);
+                double d = Wrap(row / 12.0 + T * speed / depth / 4, 1);
                 double y = top + depth * d * d;
                 Dc.DrawLine(new Pen(Fill(c, .2 + .5 * d), 1), new Point(B.X, y), new Point(B.Right, y));
             }
@@ -280,11 +280,11 @@ internal static class ScenicEffects
         {
             var colors = Colors(hex);
             Point centre = new(B.X + W / 2, B.Y + H / 2);
-            double reach = Math.Max(W, H) * .55;
             for (int i = 0, n = Scaled(count); i < n; i++)
             {
                 double d = Math.Sqrt(Hash(i, 1)), angle = (i % 3) * Math.Tau / 3 + d * 4 + T * speed / (.3 + d) + (Hash(i, 2) - .5) * .5;
-                Point p = new(centre.X + Math.Cos(angle) * reach * d, centre.Y + Math.Sin(angle) * reach * d * (H / Math.Max(W, H) + .3));
+                // Flattened to the bounds' own proportions, so a wide dock gets a wide spiral.
+                Point p = new(centre.X + Math.Cos(angle) * W * .55 * d, centre.Y + Math.Sin(angle) * H * .55 * d);
                 double r = size * (.5 + Hash(i, 3));
                 Dc.DrawEllipse(Fill(colors[i % colors.Length], .9 - .5 * d), null, p, r, r);
             }
