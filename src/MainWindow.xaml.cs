@@ -148,15 +148,16 @@ public partial class MainWindow : Window
     void ApplyLayout()
     {
         bool vertical = settings.VerticalLayout;
-        double width = (settings.DockWidth > 0 ? settings.DockWidth : vertical ? 150 : 1100) * settings.DockScale;
-        double height = (settings.DockHeight > 0 ? settings.DockHeight : vertical ? 800 : 108) * settings.DockScale;
+        double width = settings.DockWidth > 0 ? settings.DockWidth : vertical ? 150 : 1100;
+        double height = settings.DockHeight > 0 ? settings.DockHeight : vertical ? 800 : 108;
+        // The content is laid out at the unscaled size and scaled as a whole.
         Root.LayoutTransform = new ScaleTransform(settings.DockScale, settings.DockScale);
-        Width = width;
-        Height = height;
+        Width = width * settings.DockScale;
+        Height = height * settings.DockScale;
         DockBorder.Design = settings.Shape;
         DockBorder.CornerRadius = new CornerRadius(settings.Shape switch
         {
-            "Pill" => Math.Min(width, height) / settings.DockScale / 2,
+            "Pill" => Math.Min(width, height) / 2,
             "Square" => 0,
             "Soft square" => 10,
             _ => 22
@@ -170,8 +171,8 @@ public partial class MainWindow : Window
         RevealTab.Width = vertical ? 6 : 120;
         RevealTab.Height = vertical ? 120 : 6;
         Rect area = SystemParameters.WorkArea;
-        homeLeft = vertical ? area.Left : area.Left + (area.Width - width) / 2;
-        homeTop = vertical ? area.Top + (area.Height - height) / 2 : area.Bottom - height;
+        homeLeft = vertical ? area.Left : area.Left + (area.Width - Width) / 2;
+        homeTop = vertical ? area.Top + (area.Height - Height) / 2 : area.Bottom - Height;
         // A running slide would hold the old place over a plain assignment.
         BeginAnimation(LeftProperty, null);
         BeginAnimation(TopProperty, null);

@@ -67,8 +67,8 @@ internal static class ScenicEffects
     {
         double W => B.Width;
         double H => B.Height;
-        /// <summary>Wide docks get more particles than a clock, up to four times as many.</summary>
-        int Scaled(int count) => (int)(count * Math.Clamp(W / 150, 1, 4));
+        /// <summary>A dock, wide or tall, gets more particles than a clock, up to five times as many.</summary>
+        int Scaled(int count) => (int)(count * Math.Clamp((W + H) / 200, 1, 5));
 
         Brush Fill(Color c, double alpha)
         {
