@@ -61,7 +61,15 @@ internal static class ScenicEffects
 
     static double Wrap(double value, double range) => value - Math.Floor(value / range) * range;
 
-    static Color[] Colors(string hex) => hex.Split(' ').Select(h => (Color)ColorConverter.ConvertFromString("#" + h)).ToArray();
+    static readonly Dictionary<string, Color[]> Parsed = [];
+
+    /// <summary>Parsed once per colour list, since every frame asks again; drawing runs on the UI thread only.</summary>
+    static Color[] Colors(string hex)
+    {
+        if (!Parsed.TryGetValue(hex, out var colors))
+            Parsed[hex] = colors = hex.Split(' ').Select(h => (Color)ColorConverter.ConvertFromString("#" + h)).ToArray();
+        return colors;
+    }
 
     readonly record struct Scene(DrawingContext Dc, Rect B, double T, double K)
     {
@@ -70,9 +78,12 @@ internal static class ScenicEffects
         /// <summary>A dock, wide or tall, gets more particles than a clock, up to five times as many.</summary>
         int Scaled(int count) => (int)(count * Math.Clamp((W + H) / 200, 1, 5));
 
+        /// <summary>The colour at alpha times the strength; an alpha of 0 gives its transparent form.</summary>
+        Color Faded(Color c, double alpha) => Color.FromArgb((byte)(255 * Math.Clamp(alpha * K, 0, 1)), c.R, c.G, c.B);
+
         Brush Fill(Color c, double alpha)
         {
-            var brush = new SolidColorBrush(Color.FromArgb((byte)(255 * Math.Clamp(alpha * K, 0, 1)), c.R, c.G, c.B));
+            var brush = new SolidColorBrush(Faded(c, alpha));
             brush.Freeze();
             return brush;
         }
@@ -95,7 +106,7 @@ internal static class ScenicEffects
                 switch (shape)
                 {
                     case Shape.Soft:
-                        var soft = new RadialGradientBrush(Color.FromArgb((byte)(255 * Math.Clamp(a * K, 0, 1)), c.R, c.G, c.B), Color.FromArgb(0, c.R, c.G, c.B));
+                        var soft = new RadialGradientBrush(Faded(c, a), Faded(c, 0));
                         soft.Freeze();
                         Dc.DrawEllipse(soft, null, p, r, r);
                         break;
@@ -140,7 +151,7 @@ internal static class ScenicEffects
 
         void Line(Point from, Point to, Color c, double thickness, double alpha)
         {
-            var brush = new LinearGradientBrush(Color.FromArgb(0, c.R, c.G, c.B), Color.FromArgb((byte)(255 * Math.Clamp(alpha * K, 0, 1)), c.R, c.G, c.B), from, to)
+            var brush = new LinearGradientBrush(Faded(c, 0), Faded(c, alpha), from, to)
             { MappingMode = BrushMappingMode.Absolute };
             brush.Freeze();
             Dc.DrawLine(new Pen(brush, thickness) { EndLineCap = PenLineCap.Round }, from, to);
@@ -183,10 +194,10 @@ internal static class ScenicEffects
                         }
                 }
                 Color c = colors[j % colors.Length];
-                Color clear = Color.FromArgb(0, c.R, c.G, c.B);
+                Color clear = Faded(c, 0);
                 var brush = new LinearGradientBrush(new GradientStopCollection
                 {
-                    new(clear, 0), new(Color.FromArgb((byte)(255 * Math.Clamp(alpha * K * (.75 + .25 * Math.Sin(T * .7 + phase)), 0, 1)), c.R, c.G, c.B), .5), new(clear, 1)
+                    new(clear, 0), new(Faded(c, alpha * (.75 + .25 * Math.Sin(T * .7 + phase))), .5), new(clear, 1)
                 }, 90);
                 brush.Freeze();
                 Dc.DrawGeometry(brush, null, band);
@@ -297,9 +308,8 @@ internal static class ScenicEffects
             double r = Math.Min(W, H) * size * (1 + .05 * Math.Sin(T * 1.5));
             var stops = new GradientStopCollection();
             for (int i = 0; i < colors.Length; i++)
-                stops.Add(new GradientStop(Color.FromArgb((byte)(255 * Math.Clamp(K * (1 - .3 * i / colors.Length), 0, 1)), colors[i].R, colors[i].G, colors[i].B), .6 * i / Math.Max(1, colors.Length - 1)));
-            Color last = colors[^1];
-            stops.Add(new GradientStop(Color.FromArgb(0, last.R, last.G, last.B), 1));
+                stops.Add(new GradientStop(Faded(colors[i], 1 - .3 * i / colors.Length), .6 * i / Math.Max(1, colors.Length - 1)));
+            stops.Add(new GradientStop(Faded(colors[^1], 0), 1));
             var brush = new RadialGradientBrush(stops);
             brush.Freeze();
             Dc.DrawEllipse(brush, null, new Point(B.X + W * x, B.Y + H * y), r * 1.6, r * 1.6);
