@@ -5,9 +5,6 @@ namespace DockLite;
 /// <summary>Windows trust checks for the downloaded setup program.</summary>
 public static class ShellTrust
 {
-    /// <summary>Inno Setup's switches for an unattended install with no prompts or reboot.</summary>
-    public const string SilentInnoSetupArguments = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-";
-
     static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
     const uint UiNone = 2, RevokeWholeChain = 1, ChoiceFile = 1, StateVerify = 1, StateClose = 2, RevocationCheckChain = 0x40;
 

@@ -171,12 +171,7 @@ public static class UpdateRestart
             {
                 return 3;
             }
-            ProcessStartInfo psi = new(installer)
-            {
-                Arguments = ShellTrust.SilentInnoSetupArguments,
-                UseShellExecute = true,
-                Verb = "runas"
-            };
+            ProcessStartInfo psi = DockUpdates.InstallerCommand(installer);
             Process setup;
             try
             {
