@@ -114,7 +114,7 @@ public partial class FileExplorerWindow:Window
             {
                 if(path.Length==0)
                     return CommonFolders()
-                        .Concat(favorites.Where(Directory.Exists).Select(p=>new ExplorerEntry(Path.GetFileName(p),p,true,"Favorite")))
+                        .Concat(favorites.Where(Directory.Exists).Select(p=>new ExplorerEntry(Path.GetFileName(p.TrimEnd(Path.DirectorySeparatorChar))is {Length:>0}s?s:p,p,true,"Favorite")))
                         .Concat(DriveInfo.GetDrives().Select(d=>new ExplorerEntry(d.Name,d.Name,true,"Drive")))
                         .Concat(recent.Where(File.Exists).Take(30).Select(p=>new ExplorerEntry(Path.GetFileName(p),p,false,"Recent file")))
                         .ToList();

@@ -123,6 +123,14 @@ public sealed class ShapeBorder : Border
         // one large delta on the next tick.
         Unloaded += (_, _) => { animation.Stop(); elapsed.Stop(); };
         IsVisibleChanged += (_, _) => RefreshAnimation();
+        // Once the tick has stopped the timer, only the system setting's own change can start it again.
+        Loaded += (_, _) => SystemParameters.StaticPropertyChanged += SystemSettingChanged;
+        Unloaded += (_, _) => SystemParameters.StaticPropertyChanged -= SystemSettingChanged;
+    }
+
+    private void SystemSettingChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(SystemParameters.ClientAreaAnimation)) RefreshAnimation();
     }
 
     private double effectTime;

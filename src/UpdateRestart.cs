@@ -183,11 +183,16 @@ public static class UpdateRestart
                 // leaves the installed DockLite unchanged and closed.
                 return 1223;
             }
+            // The exit code is read before the process is disposed, which would make it unreadable.
+            int exitCode;
             using (setup)
+            {
                 await setup.WaitForExitAsync();
+                exitCode = setup.ExitCode;
+            }
             // A failing setup code is passed through unchanged as the helper's exit code.
-            if (!SuccessfulExit(setup.ExitCode))
-                return setup.ExitCode;
+            if (!SuccessfulExit(exitCode))
+                return exitCode;
             try
             {
                 File.Delete(installer);
@@ -202,7 +207,7 @@ public static class UpdateRestart
                 Arguments = StartupTask.LaunchArgument
             };
             using (Process.Start(psi)) { }
-            return setup.ExitCode;
+            return exitCode;
         }
         catch (Exception ex) when (pipe.IsConnected)
         {

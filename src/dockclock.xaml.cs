@@ -13,6 +13,7 @@ namespace DockLite;
 public partial class DockClock : UserControl
 {
     bool starsRunning, motionPaused, pillShape, starsEnabled;
+    double timeSize = 22; // the style's text size, which FitClockText only shrinks
     string background = "";
 
     public void SetMotionPaused(bool paused) { motionPaused = paused; RefreshStars(); }
@@ -34,6 +35,12 @@ public partial class DockClock : UserControl
         // Only a change of background clears the stars and resets the plate. An unknown name falls
         // back to "Space stars".
         Starfield.Children.Clear(); ClockBorder.EffectName = wanted; BackgroundPlate.Visibility = Visibility.Collapsed;
+        // A fresh set of stars, spread over the plate, for RefreshStars to animate.
+        for (int index = 0; index < 12; index++)
+        {
+            var star = new Ellipse { Width = 2 + index % 2, Height = 2 + index % 2, Fill = Brushes.White };
+            Canvas.SetLeft(star, index * 37 % 100); Canvas.SetTop(star, index * 23 % 72); Starfield.Children.Add(star);
+        }
     }
     void StopStars()
     {
@@ -106,7 +113,7 @@ public partial class DockClock : UserControl
         PeriodText.Visibility = options.Use24Hour ? Visibility.Collapsed : Visibility.Visible;
         TimeText.FontFamily = new FontFamily(options.Style == "Neon digital" ? "Consolas" : "Segoe UI");
         TimeText.FontWeight = options.Style == "Minimal digital" ? FontWeights.SemiBold : FontWeights.Bold;
-        TimeText.FontSize = options.Style == "Minimal digital" ? 28 : 22;
+        TimeText.FontSize = timeSize = options.Style == "Minimal digital" ? 28 : 22;
         TimeText.Foreground = Brushes.White;
         TimeText.Effect = null;
         // The outline copies the time text and font and sits one pixel lower right, so it reads as
@@ -131,7 +138,7 @@ public partial class DockClock : UserControl
         CountText.Text = $"{shortcutCount} shortcut{(shortcutCount == 1 ? "" : "s")}";
         CountText.Visibility = options.ShowShortcutCount ? Visibility.Visible : Visibility.Collapsed;
         FitClockText();
-        string tipFormat = options.Use24Hour ? "D" : "F";
+        string tipFormat = "D"; // the date alone, as the time follows in the clock's own format
         string tipText = now.ToString(tipFormat, CultureInfo.CurrentCulture) + " · " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + now.ToString("tt", CultureInfo.CurrentCulture));
         ToolTip = tipText;
         AutomationProperties.SetName(this, "Clock: " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + PeriodText.Text));
@@ -156,7 +163,7 @@ public partial class DockClock : UserControl
         // keep the result at least 1.
         double available = Math.Max(1, (ActualWidth > 0 ? ActualWidth : Width) - inset);
 
-        TimeText.FontSize = FitSize(TimeText, 22);
+        TimeText.FontSize = FitSize(TimeText, timeSize);
         TimeOutline.FontSize = TimeText.FontSize;
         DateText.FontSize = FitSize(DateText, 9);
         CountText.FontSize = FitSize(CountText, 8);
