@@ -73,12 +73,13 @@ public partial class FileExplorerWindow:Window
         {
             var button=new Button{Content=title,ToolTip=path};button.Click+=(_,_)=>Navigate(path);Sidebar.Children.Add(button);
         }
-        // A drive root such as "C:\" has no file name after trimming, so the full path is shown as
-        // the label.
-        Heading("Favorites");foreach(var path in preferences.Favorites.Take(100))Link(Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar))is {Length:>0}s?s:path,path);
+        Heading("Favorites");foreach(var path in preferences.Favorites.Take(100))Link(FavoriteName(path),path);
         Heading("Folders");foreach(var folder in CommonFolders())Link(folder.Name,folder.Path);
         Heading("Drives");foreach(var drive in DriveInfo.GetDrives())Link(drive.Name,drive.Name);
     }
+    // A drive root such as "C:\" has no file name after trimming, so the full path is shown as
+    // the label.
+    private static string FavoriteName(string path)=>Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar))is {Length:>0}s?s:path;
     private void Navigate(string path)
     {
         if(path.Length>0)
@@ -114,7 +115,7 @@ public partial class FileExplorerWindow:Window
             {
                 if(path.Length==0)
                     return CommonFolders()
-                        .Concat(favorites.Where(Directory.Exists).Select(p=>new ExplorerEntry(Path.GetFileName(p.TrimEnd(Path.DirectorySeparatorChar))is {Length:>0}s?s:p,p,true,"Favorite")))
+                        .Concat(favorites.Where(Directory.Exists).Select(p=>new ExplorerEntry(FavoriteName(p),p,true,"Favorite")))
                         .Concat(DriveInfo.GetDrives().Select(d=>new ExplorerEntry(d.Name,d.Name,true,"Drive")))
                         .Concat(recent.Where(File.Exists).Take(30).Select(p=>new ExplorerEntry(Path.GetFileName(p),p,false,"Recent file")))
                         .ToList();

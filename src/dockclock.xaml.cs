@@ -113,7 +113,7 @@ public partial class DockClock : UserControl
         PeriodText.Visibility = options.Use24Hour ? Visibility.Collapsed : Visibility.Visible;
         TimeText.FontFamily = new FontFamily(options.Style == "Neon digital" ? "Consolas" : "Segoe UI");
         TimeText.FontWeight = options.Style == "Minimal digital" ? FontWeights.SemiBold : FontWeights.Bold;
-        TimeText.FontSize = timeSize = options.Style == "Minimal digital" ? 28 : 22;
+        timeSize = options.Style == "Minimal digital" ? 28 : 22;
         TimeText.Foreground = Brushes.White;
         TimeText.Effect = null;
         // The outline copies the time text and font and sits one pixel lower right, so it reads as
@@ -138,8 +138,8 @@ public partial class DockClock : UserControl
         CountText.Text = $"{shortcutCount} shortcut{(shortcutCount == 1 ? "" : "s")}";
         CountText.Visibility = options.ShowShortcutCount ? Visibility.Visible : Visibility.Collapsed;
         FitClockText();
-        string tipFormat = "D"; // the date alone, as the time follows in the clock's own format
-        string tipText = now.ToString(tipFormat, CultureInfo.CurrentCulture) + " · " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + now.ToString("tt", CultureInfo.CurrentCulture));
+        // The long date alone, as the time follows in the clock's own format.
+        string tipText = now.ToString("D", CultureInfo.CurrentCulture) + " · " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + now.ToString("tt", CultureInfo.CurrentCulture));
         ToolTip = tipText;
         AutomationProperties.SetName(this, "Clock: " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + PeriodText.Text));
     }
