@@ -14,7 +14,7 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        if (e.Args.FirstOrDefault() == "--finish-docklite-update")
+        if (e.Args.FirstOrDefault() == UpdateRestart.HelperArgument)
         {
             // The first window to close would otherwise end the app before the helper's exit code
             // is known; shutdown is made explicit here and in the catch.
@@ -36,7 +36,7 @@ public partial class App : Application
             UpdateRestart.CleanupHelpers();
             // Preview needs exactly two arguments; any other shape falls back to a normal window.
             MainWindow = e.Args.Length == 2 && e.Args[0] == "--preview-profile"
-                ? new MainWindow(new WindowsStartupRegistration(Environment.ProcessPath ?? string.Empty, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run", null), (UpdateController)null, false, e.Args[1])
+                ? new MainWindow(new WindowsStartupRegistration(Environment.ProcessPath ?? string.Empty, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run", null), null, false, e.Args[1])
                 : new MainWindow();
             MainWindow.Show();
         }

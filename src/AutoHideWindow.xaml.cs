@@ -83,9 +83,9 @@ public partial class AutoHideWindow : Window
         try
         {
             EnabledOption.IsChecked = settings.AutoHide;
-            foreach (System.Windows.Controls.RadioButton choice in StyleChoices.Children)
+            foreach (RadioButton choice in StyleChoices.Children)
                 choice.IsChecked = Equals(choice.Tag, settings.AutoHideStyle);
-            foreach (System.Windows.Controls.RadioButton choice in DelayChoices.Children)
+            foreach (RadioButton choice in DelayChoices.Children)
                 choice.IsChecked = Equals(choice.Tag, settings.AutoHideDelay);
         }
         finally

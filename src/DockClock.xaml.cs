@@ -1,12 +1,10 @@
 using System.Globalization;
-using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using System.Windows.Media.Effects;
 
 #nullable disable
 namespace DockLite;
@@ -20,7 +18,7 @@ public partial class DockClock : UserControl
     public void SetPillShape(bool enabled)
     {
         pillShape = enabled;
-        BackgroundPlate.CornerRadius = new System.Windows.CornerRadius(enabled ? 999 : 5);
+        BackgroundPlate.CornerRadius = new CornerRadius(enabled ? 999 : 5);
         ClockBorder.Padding = new Thickness(6, enabled ? 8 : 7, 6, enabled ? 8 : 7);
         UpdateShapeClip();
     }
@@ -139,8 +137,7 @@ public partial class DockClock : UserControl
         CountText.Visibility = options.ShowShortcutCount ? Visibility.Visible : Visibility.Collapsed;
         FitClockText();
         // The long date alone, as the time follows in the clock's own format.
-        string tipText = now.ToString("D", CultureInfo.CurrentCulture) + " · " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + now.ToString("tt", CultureInfo.CurrentCulture));
-        ToolTip = tipText;
+        ToolTip = now.ToString("D", CultureInfo.CurrentCulture) + " · " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + now.ToString("tt", CultureInfo.CurrentCulture));
         AutomationProperties.SetName(this, "Clock: " + options.FormatTime(now) + (options.Use24Hour ? "" : " " + PeriodText.Text));
     }
     public bool CompactLayout { get; set; }

@@ -14,7 +14,7 @@ namespace DockLite;
 public sealed class DockUpdates : IDockUpdateSource
 {
     public const string Origin = "https://www.garvarex.example";
-    public const string ManifestUrl = Origin + "/docklite-release.json";
+    public const string ManifestUrl = Origin + ProductIdentity.Manifest;
     /// <summary>
     /// Redirects are not followed, so every request stays on the exact URL asked for; a 3xx reply
     /// fails at EnsureSuccessStatusCode. The per-call token sources below replace the client

@@ -228,14 +228,14 @@ public sealed class ShapeBorder : Border
         // Polygon points are relative to the rect's top-left and are offset by r.X and r.Y here.
         if (polygon.Length > 0)
         {
-            StreamGeometry point = new();
-            using (StreamGeometryContext g = point.Open())
+            StreamGeometry shape = new();
+            using (StreamGeometryContext g = shape.Open())
             {
                 g.BeginFigure(new Point(r.X + polygon[0].x, r.Y + polygon[0].y), true, true);
                 foreach ((double x, double y) in polygon.Skip(1))
                     g.LineTo(new Point(r.X + x, r.Y + y), true, false);
             }
-            point.Freeze(); return point;
+            shape.Freeze(); return shape;
         }
         // Corner order is top-left, top-right, bottom-right, bottom-left, matching the
         // deconstruction below.

@@ -38,7 +38,7 @@ public static class UpdateRestart
                 }
                 try
                 {
-                    string helper = Path.Combine(directory, "DockLite.exe");
+                    string helper = Path.Combine(directory, ProductIdentity.Executable);
                     if (File.Exists(helper) && (File.GetAttributes(helper) & FileAttributes.ReparsePoint) == 0)
                         File.Delete(helper);
                     if (!Directory.EnumerateFileSystemEntries(directory).Any())
@@ -59,7 +59,7 @@ public static class UpdateRestart
 
     public static string InstalledPath =>
         Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.ProgramFiles), "DockLite", "DockLite.exe");
+            Environment.SpecialFolder.ProgramFiles), "DockLite", ProductIdentity.Executable);
 
     public static async Task LaunchAsync(string installer, DockRelease release)
     {
@@ -69,7 +69,7 @@ public static class UpdateRestart
             ?? throw new IOException("DockLite executable could not be located.");
         string folder = Path.Combine(DockUpdates.DownloadDirectory, "Restart helpers", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        string helper = Path.Combine(folder, "DockLite.exe");
+        string helper = Path.Combine(folder, ProductIdentity.Executable);
         // The helper runs from a copy so setup can replace the installed executable while the
         // helper is still running.
         await using (FileStream read = File.OpenRead(source))
@@ -177,7 +177,7 @@ public static class UpdateRestart
             {
                 setup = Process.Start(psi)!;
             }
-            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+            catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
             {
                 // Replacing Program Files content requires elevation; a declined UAC prompt
                 // leaves the installed DockLite unchanged and closed.
