@@ -36,7 +36,7 @@ public partial class App : Application
             UpdateRestart.CleanupHelpers();
             // Preview needs exactly two arguments; any other shape falls back to a normal window.
             MainWindow = e.Args.Length == 2 && e.Args[0] == "--preview-profile"
-                ? new MainWindow(new WindowsStartupRegistration(Environment.ProcessPath ?? string.Empty, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run", null), null, false, e.Args[1])
+                ? new MainWindow(WindowsStartupRegistration.ForCurrentUser(), null, false, e.Args[1])
                 : new MainWindow();
             MainWindow.Show();
         }

@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     bool concealed, menuOpen, saveFailed;
 
     public MainWindow()
-        : this(new WindowsStartupRegistration(Environment.ProcessPath ?? string.Empty, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run", null), new UpdateController(), true, null)
+        : this(WindowsStartupRegistration.ForCurrentUser(), new UpdateController(), true, null)
     {
     }
 

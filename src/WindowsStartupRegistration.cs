@@ -18,6 +18,10 @@ public sealed class WindowsStartupRegistration(string executable, string runKey,
 
     RegistryKey Root => root ?? Registry.CurrentUser;
 
+    /// <summary>This executable under the current user's own Run and StartupApproved keys.</summary>
+    public static WindowsStartupRegistration ForCurrentUser() => new(Environment.ProcessPath ?? string.Empty,
+        "Software\\Microsoft\\Windows\\CurrentVersion\\Run", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\Run", null);
+
     public bool IsEnabled
     {
         get
